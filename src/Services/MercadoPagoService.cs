@@ -195,9 +195,9 @@ public class MercadoPagoService : IMercadoPagoService
                 paymentsList.GetListExludePayments(Default.ExcludeType.PAYMENT_TYPE).Item2;
         }
 
-        var client = new MercadoPago.Client.Preference.PreferenceClient();
+        var client = new global::MercadoPago.Client.Preference.PreferenceClient();
         var preference = await client.CreateAsync(preferenceRequest,
-            new MercadoPago.Client.RequestOptions { AccessToken = accessToken });
+            new global::MercadoPago.Client.RequestOptions { AccessToken = accessToken });
 
         // Decrypt the public keys back to plaintext for the view layer.
         settings.PublicKey = SettingsCryptoHelper.DecryptSetting(_encryptionService, settings.PublicKey);
