@@ -1,0 +1,40 @@
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Services.Configuration;
+
+namespace Nop.Plugin.Payments.MercadoPago.Tests;
+
+/// <summary>The example host in process, in the Production environment as it starts for real.</summary>
+public class ExampleHost : WebApplicationFactory<Program>
+{
+    public const string ConfigureUrl = "/Admin/PaymentMercadoPago/Configure";
+
+    private HttpClient _browser;
+
+    /// <summary>One shopper's browser: it keeps cookies and does not follow redirects.</summary>
+    public HttpClient Browser => _browser ??= CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production");
+
+    public T Get<T>() => Services.GetRequiredService<T>();
+
+    public Task<MercadoPagoPaymentSettings> SettingsAsync(int storeId = 0) =>
+        Get<ISettingService>().LoadSettingAsync<MercadoPagoPaymentSettings>(storeId);
+
+    public Task<HttpResponseMessage> PostAsync(string url, params (string Name, string Value)[] fields) =>
+        Browser.PostAsync(url, new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Name, f.Value))));
+
+    /// <summary>Saves the Configure form in sandbox mode with sandbox keys, the given fields replacing those.</summary>
+    public async Task<string> SaveSandboxAsync(params (string Name, string Value)[] fields)
+    {
+        (string Name, string Value)[] sandbox = [("UseSandbox", "true"), ("PublicKeySandbox", "TEST-public"),
+            ("AccessTokenSandbox", "TEST-token"), ("Installments", "3"), ("BinaryMode", "true"), ("LicenseEnforcementEnabled", "true")];
+        var response = await PostAsync(ConfigureUrl, [.. sandbox.Where(d => fields.All(f => f.Name != d.Name)), .. fields]);
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    public async Task<string> AntiforgeryTokenAsync(string pageUrl) =>
+        Regex.Match(await Browser.GetStringAsync(pageUrl), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+}
