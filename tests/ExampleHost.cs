@@ -2,7 +2,9 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
 using Nop.Services.Configuration;
+using Nop.Services.Orders;
 
 namespace Nop.Plugin.Payments.MercadoPago.Tests;
 
@@ -12,6 +14,7 @@ public class ExampleHost : WebApplicationFactory<Program>
     public const string ConfigureUrl = "/Admin/PaymentMercadoPago/Configure";
 
     private HttpClient _browser;
+    private int _orders;
 
     /// <summary>One shopper's browser: it keeps cookies and does not follow redirects.</summary>
     public HttpClient Browser => _browser ??= CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
@@ -33,6 +36,13 @@ public class ExampleHost : WebApplicationFactory<Program>
             ("AccessTokenSandbox", "TEST-token"), ("Installments", "3"), ("BinaryMode", "true"), ("LicenseEnforcementEnabled", "true")];
         var response = await PostAsync(ConfigureUrl, [.. sandbox.Where(d => fields.All(f => f.Name != d.Name)), .. fields]);
         return await response.Content.ReadAsStringAsync();
+    }
+
+    /// <summary>Confirms the cart at checkout; returns the new order and where the shopper is sent.</summary>
+    public async Task<(Order Order, string Location)> CheckoutAsync()
+    {
+        var response = await PostAsync("/checkout/confirm");
+        return (await Get<IOrderService>().GetOrderByIdAsync(++_orders), response.Headers.Location?.ToString());
     }
 
     public async Task<string> AntiforgeryTokenAsync(string pageUrl) =>

@@ -108,7 +108,7 @@ public class MercadoPagoService : IMercadoPagoService
         };
         var json = System.Text.Json.JsonSerializer.Serialize(orderInfo);
         var data = StringCipher.Encrypt(json, querySecret);
-        return Base64Helper.Base64Encode(data);
+        return HttpUtility.UrlEncode(Base64Helper.Base64Encode(data));
     }
 
     public async Task<PayModel> PreparePayModelAsync(string payHandlerQueryString, MercadoPagoBackUrls backUrls)
