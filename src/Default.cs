@@ -42,12 +42,12 @@ namespace Nop.Plugin.Payments.MercadoPago
         /// <summary>
         /// Id 0 is the "Seleccione" placeholder with an empty Value, so a selection that leaves it
         /// chosen yields an empty gateway code. Value, not Text, is the code sent to the gateway,
-        /// and it keeps its exact case, so "Visa" differs from the lowercase codes that follow.
+        /// and it is sent exactly as written, so each one is the gateway's lowercase payment method id.
         /// </summary>
         public static List<GenericDataModel> PaymentMethods { get; set; } = new List<GenericDataModel>()
         {
             new(){ Id=0, Text="Seleccione", Value=""},
-            new(){ Id=1, Text="Visa", Value="Visa" },
+            new(){ Id=1, Text="Visa", Value="visa" },
             new() { Id=2, Text="Mastercard", Value="master" },
             new() { Id=3, Text="American Express", Value="amex" },
             new() { Id=4, Text="Visa Débito", Value="debvisa" },

@@ -407,8 +407,7 @@ public class MercadoPagoPaymentProcessor : BasePlugin, IPaymentMethod
     public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart)
     {
         var store = await _storeContext.GetCurrentStoreAsync();
-        // The fee settings come from the current store's scope, unlike the settings lookup in
-        // HidePaymentMethodAsync.
+        // The fee settings come from the current store's scope, as in HidePaymentMethodAsync.
         var settings = await _settingService.LoadSettingAsync<MercadoPagoPaymentSettings>(store.Id);
 
         // nopCommerce applies AdditionalFee as a fixed amount, or as a percentage of the cart
@@ -448,12 +447,10 @@ public class MercadoPagoPaymentProcessor : BasePlugin, IPaymentMethod
         try
         {
             var store = await _storeContext.GetCurrentStoreAsync();
-            // The store id is captured here and used only for the licence check.
             var storeId = store.Id;
-            // These settings are loaded for store id 0, while the licence check below uses the
-            // current store's id. A sandbox flag saved only on a specific store is therefore not
-            // the one read here.
-            var settings = await _settingService.LoadSettingAsync<MercadoPagoPaymentSettings>(0);
+            // The current store's settings, so a sandbox flag saved only on this store is the one
+            // read here.
+            var settings = await _settingService.LoadSettingAsync<MercadoPagoPaymentSettings>(storeId);
 
             // Sandbox mode always shows the method, so the licence is never consulted while
             // UseSandbox is true.

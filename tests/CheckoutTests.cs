@@ -38,10 +38,20 @@ public class CheckoutTests : IDisposable
     }
 
     [Fact]
+    public async Task A_store_in_sandbox_over_an_all_stores_production_setting_still_offers_the_method()
+    {
+        ((StoreContext)_host.Get<IStoreContext>()).ActiveStoreScopeConfiguration = 1;
+        await _host.SaveSandboxAsync(("UseSandbox_OverrideForStore", "true"));
+
+        Assert.False((await _host.SettingsAsync(0)).UseSandbox);
+        Assert.Contains("<p id=\"description\">Pay with MercadoPago.</p>", await GetAsync("/checkout"));
+    }
+
+    [Fact]
     public async Task Confirm_creates_a_pending_order_and_Pay_creates_the_preference_from_it()
     {
         await _host.SaveSandboxAsync(("AdditionalFee", "10"), ("Installments", "6"), ("BinaryMode", "false"),
-            ("SelectedPaymentMethodsItems", "2"), ("SelectedPaymentMethodsItems", "7"), ("SelectedPaymentTypesItems", "4"));
+            ("SelectedPaymentMethodsItems", "1"), ("SelectedPaymentMethodsItems", "7"), ("SelectedPaymentTypesItems", "4"));
 
         var (order, location) = await _host.CheckoutAsync();
 
@@ -60,7 +70,7 @@ public class CheckoutTests : IDisposable
         var item = Assert.Single(preference.Items);
         Assert.Equal((210m, 1, "MXN", $"Example store Order {order.Id}"), (item.UnitPrice, item.Quantity, item.CurrencyId, item.Title));
         Assert.Equal(6, preference.PaymentMethods.Installments);
-        Assert.Equal(["master", "oxxo"], preference.PaymentMethods.ExcludedPaymentMethods.Select(m => m.Id));
+        Assert.Equal(["visa", "oxxo"], preference.PaymentMethods.ExcludedPaymentMethods.Select(m => m.Id));
         Assert.Equal(["ticket"], preference.PaymentMethods.ExcludedPaymentTypes.Select(t => t.Id));
         Assert.Equal("http://localhost/Plugins/PaymentMercadoPago/Success", preference.BackUrls.Success);
         Assert.Equal("http://localhost/Plugins/PaymentMercadoPago/Failure", preference.BackUrls.Failure);
