@@ -39,8 +39,8 @@ services.AddHttpContextAccessor();
 // One store, one customer who is the current one and may manage payment methods, English and
 // Spanish, and MXN as the primary currency.
 var storeService = new StoreService([new Store { Id = 1, Name = "Example store", Url = "http://localhost:5080/" }]);
-var english = new Language { Id = 1, Name = "English", UniqueSeoCode = "en" };
-var languageService = new LanguageService([english, new Language { Id = 2, Name = "Español", UniqueSeoCode = "es" }]);
+var english = new Language { Id = 1, UniqueSeoCode = "en" };
+var languageService = new LanguageService([english, new Language { Id = 2, UniqueSeoCode = "es" }]);
 var workContext = new WorkContext(new Customer { Id = 1 }, english);
 var orderService = new OrderService();
 var permissionService = new PermissionService();
@@ -71,8 +71,7 @@ services.AddScoped<IPaymentMethod>(provider =>
     return plugin;
 });
 
-var startup = new PluginNopStartup();
-startup.ConfigureServices(services, builder.Configuration);
+new PluginNopStartup().ConfigureServices(services, builder.Configuration);
 
 var app = builder.Build();
 
@@ -81,7 +80,6 @@ using (var scope = app.Services.CreateScope())
 
 // The plugin's descriptor and logo are served from its folder.
 app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(pluginsFolder), RequestPath = "/Plugins" });
-startup.Configure(app);
 app.MapControllerRoute("areaRoute", "{area:exists}/{controller}/{action=Index}/{id?}");
 new RouteProvider().RegisterRoutes(app);
 app.MapControllerRoute("CheckoutCompleted", "checkout/completed/{orderId:int}", new { controller = "Checkout", action = "Completed" });

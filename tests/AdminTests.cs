@@ -86,11 +86,11 @@ public class AdminTests : IDisposable
         Assert.Equal("TEST-public", encryption.DecryptText(saved.PublicKeySandbox));
         Assert.Equal("whsec", encryption.DecryptText(saved.WebhookSecret));
 
-        await _host.PostAsync(ExampleHost.ConfigureUrl, ("UseSandbox", "true"), ("PublicKeySandbox", "TEST-public"),
-            ("AccessTokenSandbox", ""), ("IsAccessTokenSandboxSet", "True"), ("Installments", "2"));
+        await _host.SaveSandboxAsync(("AccessTokenSandbox", ""), ("IsAccessTokenSandboxSet", "True"), ("Installments", "2"));
 
         var resaved = await _host.SettingsAsync();
         Assert.Equal(2, resaved.Installments);
+        Assert.True(resaved.LicenseEnforcementEnabled);
         Assert.Equal(saved.AccessTokenSandbox, resaved.AccessTokenSandbox);
         Assert.Equal("", resaved.ExcludePaymentMethods);
     }

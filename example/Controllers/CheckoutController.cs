@@ -15,7 +15,7 @@ public class CheckoutController(IPaymentPluginManager paymentPluginManager, IOrd
     IStoreContext storeContext, IWorkContext workContext) : Controller
 {
     /// <summary>The current customer's cart: two items at 100.</summary>
-    public static readonly List<ShoppingCartItem> Cart = [new() { ProductId = 1, Quantity = 2, UnitPrice = 100m }];
+    public static readonly List<ShoppingCartItem> Cart = [new() { Quantity = 2, UnitPrice = 100m }];
 
     private static decimal CartTotal => Cart.Sum(item => item.UnitPrice * item.Quantity);
 

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Infrastructure;
@@ -17,10 +16,4 @@ public class PluginNopStartup : INopStartup
         services.AddScoped<IMercadoPagoService, MercadoPagoService>();
         services.AddScoped<IMercadoPagoLicenseService, MercadoPagoLicenseService>();
     }
-
-    public void Configure(IApplicationBuilder application)
-    {
-    }
-
-    public int Order => 3000;
 }

@@ -25,6 +25,4 @@ public class RouteProvider : IRouteProvider
         endpointRouteBuilder.MapControllerRoute(Default.ConfigurationNotifyRouteName, "Plugins/PaymentMercadoPago/Notify",
             new { controller = "Notifications", action = "Notify" });
     }
-
-    public int Priority => 0;
 }

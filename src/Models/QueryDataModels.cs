@@ -28,14 +28,8 @@ public class QueryDataPaymentPendingModel
     [FromQuery(Name = "payment_id")]
     public string PaymentId { get; set; }
 
-    [FromQuery(Name = "status")]
-    public string Status { get; set; }
-
     [FromQuery(Name = "external_reference")]
     public string ExternalReference { get; set; }
-
-    [FromQuery(Name = "payment_type")]
-    public string PaymentType { get; set; }
 }
 
 /// <summary>
@@ -43,15 +37,6 @@ public class QueryDataPaymentPendingModel
 /// </summary>
 public class QueryDataPaymentFailureModel
 {
-    [FromQuery(Name = "payment_id")]
-    public string PaymentId { get; set; }
-
-    [FromQuery(Name = "status")]
-    public string Status { get; set; }
-
     [FromQuery(Name = "external_reference")]
     public string ExternalReference { get; set; }
-
-    [FromQuery(Name = "payment_type")]
-    public string PaymentType { get; set; }
 }

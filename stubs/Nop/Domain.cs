@@ -32,7 +32,6 @@ namespace Nop.Core.Domain.Localization
     public class Language
     {
         public int Id { get; set; }
-        public string Name { get; set; }
         public string UniqueSeoCode { get; set; }
     }
 }
@@ -100,7 +99,6 @@ namespace Nop.Core.Domain.Orders
     /// <summary>A cart line; the stand-in keeps the unit price on it so a cart total can be worked out.</summary>
     public class ShoppingCartItem
     {
-        public int ProductId { get; set; }
         public int Quantity { get; set; }
         public decimal UnitPrice { get; set; }
     }

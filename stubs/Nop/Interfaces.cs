@@ -2,7 +2,6 @@
 // calls, and the two through which a plugin registers its services and its routes.
 
 using System.Linq.Expressions;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -38,12 +37,10 @@ namespace Nop.Core
 
 namespace Nop.Core.Infrastructure
 {
-    /// <summary>Lets a plugin add its services and middleware when the host starts.</summary>
+    /// <summary>Lets a plugin add its services when the host starts.</summary>
     public interface INopStartup
     {
         void ConfigureServices(IServiceCollection services, IConfiguration configuration);
-        void Configure(IApplicationBuilder application);
-        int Order { get; }
     }
 }
 
@@ -53,7 +50,6 @@ namespace Nop.Web.Framework.Mvc.Routing
     public interface IRouteProvider
     {
         void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder);
-        int Priority { get; }
     }
 }
 

@@ -23,9 +23,7 @@ namespace Nop.Services.Plugins
     public interface IPlugin
     {
         PluginDescriptor PluginDescriptor { get; set; }
-        string GetConfigurationPageUrl();
         Task InstallAsync();
-        Task UninstallAsync();
         Task UpdateAsync(string currentVersion, string targetVersion);
     }
 
@@ -62,7 +60,6 @@ namespace Nop.Services.Payments
 
     public enum PaymentMethodType
     {
-        Standard = 10,
         Redirection = 15
     }
 
@@ -139,13 +136,6 @@ namespace Nop.Services.Payments
         Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form);
         Task<string> GetPaymentMethodDescriptionAsync();
         Type GetPublicViewComponent();
-        bool SupportCapture { get; }
-        bool SupportPartiallyRefund { get; }
-        bool SupportRefund { get; }
-        bool SupportVoid { get; }
-        RecurringPaymentType RecurringPaymentType { get; }
-        PaymentMethodType PaymentMethodType { get; }
-        bool SkipPaymentInfo { get; }
     }
 
     public interface IPaymentPluginManager
