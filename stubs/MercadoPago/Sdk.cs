@@ -70,8 +70,7 @@ namespace MercadoPago.Client.Preference
         /// <summary>Every preference request the gateway accepted, by the id it gave the preference.</summary>
         public static ConcurrentDictionary<string, PreferenceRequest> Received { get; } = new();
 
-        public Task<Resource.Preference.Preference> CreateAsync(PreferenceRequest request,
-            RequestOptions requestOptions = null, CancellationToken cancellationToken = default)
+        public Task<Resource.Preference.Preference> CreateAsync(PreferenceRequest request, RequestOptions requestOptions)
         {
             if (string.IsNullOrEmpty(requestOptions?.AccessToken))
                 throw new InvalidOperationException("MercadoPago API: 401 unauthorized, no access token was given.");
@@ -118,8 +117,7 @@ namespace MercadoPago.Client.Payment
         public static void Record(Resource.Payment.Payment payment) => Payments[payment.Id.Value] = payment;
 
         /// <summary>The recorded payment, or nothing for an id the gateway does not hold.</summary>
-        public Task<Resource.Payment.Payment> GetAsync(long id, RequestOptions requestOptions = null,
-            CancellationToken cancellationToken = default) =>
+        public Task<Resource.Payment.Payment> GetAsync(long id, RequestOptions requestOptions) =>
             Task.FromResult(Payments.GetValueOrDefault(id));
     }
 }

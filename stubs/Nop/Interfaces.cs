@@ -17,7 +17,7 @@ namespace Nop.Core
     public interface IWebHelper
     {
         /// <summary>The store's base URL, ending with a slash.</summary>
-        string GetStoreLocation(bool? useSsl = null);
+        string GetStoreLocation();
     }
 
     public interface IStoreContext
@@ -81,7 +81,7 @@ namespace Nop.Services.Localization
 
     public interface ILanguageService
     {
-        Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false);
+        Task<IList<Language>> GetAllLanguagesAsync();
     }
 }
 
@@ -89,8 +89,8 @@ namespace Nop.Services.Logging
 {
     public interface ILogger
     {
-        Task WarningAsync(string message, Exception exception = null, Customer customer = null);
-        Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
+        Task WarningAsync(string message, Exception exception = null);
+        Task ErrorAsync(string message, Exception exception = null);
     }
 }
 
@@ -98,8 +98,8 @@ namespace Nop.Services.Messages
 {
     public interface INotificationService
     {
-        void SuccessNotification(string message, bool encode = true);
-        void ErrorNotification(string message, bool encode = true);
+        void SuccessNotification(string message);
+        void ErrorNotification(string message);
     }
 }
 
@@ -145,8 +145,8 @@ namespace Nop.Services.Security
 
     public interface IEncryptionService
     {
-        string EncryptText(string plainText, string encryptionPrivateKey = "");
-        string DecryptText(string cipherText, string encryptionPrivateKey = "");
+        string EncryptText(string plainText);
+        string DecryptText(string cipherText);
     }
 }
 

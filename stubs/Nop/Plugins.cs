@@ -4,7 +4,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
-using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 
@@ -74,22 +73,18 @@ namespace Nop.Services.Payments
 
     public class CapturePaymentRequest
     {
-        public Order Order { get; set; }
     }
 
     public class RefundPaymentRequest
     {
-        public Order Order { get; set; }
     }
 
     public class VoidPaymentRequest
     {
-        public Order Order { get; set; }
     }
 
     public class CancelRecurringPaymentRequest
     {
-        public Order Order { get; set; }
     }
 
     /// <summary>A payment operation's outcome: it succeeded when it holds no errors.</summary>
@@ -140,13 +135,13 @@ namespace Nop.Services.Payments
 
     public interface IPaymentPluginManager
     {
-        Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0);
+        Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName);
     }
 
     /// <summary>Finds, among the payment methods the host registered, the one with the system name.</summary>
     public class PaymentPluginManager(IServiceProvider serviceProvider) : IPaymentPluginManager
     {
-        public Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0) =>
+        public Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName) =>
             Task.FromResult(serviceProvider.GetServices<IPaymentMethod>()
                 .FirstOrDefault(method => method.PluginDescriptor?.SystemName == systemName));
     }

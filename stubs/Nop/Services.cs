@@ -20,7 +20,7 @@ namespace Nop.Core
 {
     public class WebHelper(IHttpContextAccessor httpContextAccessor) : IWebHelper
     {
-        public string GetStoreLocation(bool? useSsl = null)
+        public string GetStoreLocation()
         {
             var request = httpContextAccessor.HttpContext.Request;
             return $"{request.Scheme}://{request.Host}{request.PathBase}/";
@@ -125,7 +125,7 @@ namespace Nop.Services.Localization
 {
     public class LanguageService(IList<Language> languages) : ILanguageService
     {
-        public Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false) => Task.FromResult(languages);
+        public Task<IList<Language>> GetAllLanguagesAsync() => Task.FromResult(languages);
     }
 
     /// <summary>Resources per language, read in the working language; an unknown key reads as itself.</summary>
@@ -160,13 +160,13 @@ namespace Nop.Services.Logging
     {
         public ConcurrentQueue<LogEntry> Entries { get; } = new();
 
-        public Task WarningAsync(string message, Exception exception = null, Customer customer = null)
+        public Task WarningAsync(string message, Exception exception = null)
         {
             Entries.Enqueue(new LogEntry("Warning", message, exception));
             return Task.CompletedTask;
         }
 
-        public Task ErrorAsync(string message, Exception exception = null, Customer customer = null)
+        public Task ErrorAsync(string message, Exception exception = null)
         {
             Entries.Enqueue(new LogEntry("Error", message, exception));
             return Task.CompletedTask;
@@ -180,9 +180,9 @@ namespace Nop.Services.Messages
     {
         public ConcurrentQueue<string> Notifications { get; } = new();
 
-        public void SuccessNotification(string message, bool encode = true) => Notifications.Enqueue("Success: " + message);
+        public void SuccessNotification(string message) => Notifications.Enqueue("Success: " + message);
 
-        public void ErrorNotification(string message, bool encode = true) => Notifications.Enqueue("Error: " + message);
+        public void ErrorNotification(string message) => Notifications.Enqueue("Error: " + message);
     }
 }
 
@@ -260,22 +260,21 @@ namespace Nop.Services.Security
     /// <summary>AES with a key derived from the one the host gives; each text gets its own IV.</summary>
     public class EncryptionService(string encryptionKey) : IEncryptionService
     {
-        private byte[] KeyBytes(string key) =>
-            SHA256.HashData(Encoding.UTF8.GetBytes(string.IsNullOrEmpty(key) ? encryptionKey : key));
+        private readonly byte[] _key = SHA256.HashData(Encoding.UTF8.GetBytes(encryptionKey));
 
-        public string EncryptText(string plainText, string encryptionPrivateKey = "")
+        public string EncryptText(string plainText)
         {
             using var aes = Aes.Create();
-            aes.Key = KeyBytes(encryptionPrivateKey);
+            aes.Key = _key;
             var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(plainText), aes.IV);
             return Convert.ToBase64String([.. aes.IV, .. cipher]);
         }
 
-        public string DecryptText(string cipherText, string encryptionPrivateKey = "")
+        public string DecryptText(string cipherText)
         {
             var data = Convert.FromBase64String(cipherText);
             using var aes = Aes.Create();
-            aes.Key = KeyBytes(encryptionPrivateKey);
+            aes.Key = _key;
             return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16)));
         }
     }
