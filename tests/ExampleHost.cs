@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Configuration;
@@ -19,7 +20,11 @@ public class ExampleHost : WebApplicationFactory<Program>
     /// <summary>One shopper's browser: it keeps cookies and does not follow redirects.</summary>
     public HttpClient Browser => _browser ??= CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production");
+    /// <summary>Replaces host services; set before the host's first use.</summary>
+    public Action<IServiceCollection> TestServices { get; set; } = _ => { };
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.UseEnvironment("Production").ConfigureTestServices(TestServices);
 
     public T Get<T>() => Services.GetRequiredService<T>();
 

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MercadoPago.Client.Payment;
 using MercadoPago.Resource.Payment;
+using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Services.Logging;
@@ -108,5 +109,36 @@ public class WebhookTests : IDisposable
         Assert.Empty(await _host.Get<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id));
         Assert.Contains(((Logger)_host.Get<ILogger>()).Entries,
             e => e.Level == "Warning" && e.Message == $"MercadoPago webhook: payment {unknownPaymentId} could not be resolved or has no external reference.");
+    }
+
+    /// <summary>Marking as paid fails once, as a dropped database connection would, then works.</summary>
+    private sealed class FailsOnce(IOrderService orders) : IOrderProcessingService
+    {
+        private readonly OrderProcessingService _processing = new(orders);
+        private bool _failed;
+
+        public bool CanMarkOrderAsPaid(Order order) => _processing.CanMarkOrderAsPaid(order);
+
+        public Task MarkOrderAsPaidAsync(Order order)
+        {
+            if (_failed)
+                return _processing.MarkOrderAsPaidAsync(order);
+            _failed = true;
+            throw new TimeoutException("The database did not answer.");
+        }
+    }
+
+    [Fact]
+    public async Task An_error_while_settling_an_approved_payment_answers_500_and_the_retry_marks_it_paid()
+    {
+        _host.TestServices = services => services.AddSingleton<IOrderProcessingService>(
+            provider => new FailsOnce(provider.GetRequiredService<IOrderService>()));
+        var (order, paymentId) = await PaymentForNewOrderAsync("approved");
+
+        Assert.Equal(HttpStatusCode.InternalServerError, (await SignedNotifyAsync(paymentId)).StatusCode);
+        Assert.Equal(PaymentStatus.Pending, order.PaymentStatus);
+
+        Assert.Equal(HttpStatusCode.OK, (await SignedNotifyAsync(paymentId)).StatusCode);
+        Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
     }
 }

@@ -87,8 +87,9 @@ namespace Nop.Plugin.Payments.MercadoPago.Controllers
                 return Unauthorized();
             }
 
-            // HTTP status is only used to signal delivery to MP; the actual outcome is reflected in the
-            // order notes and log entries below, since webhook consumers typically retry on non-2xx.
+            // HTTP status is only used to signal delivery to MP, and a 500 from the catch below asks for
+            // a retry; the actual outcome is reflected in the order notes and log entries below, since
+            // webhook consumers typically retry on non-2xx.
             if (string.IsNullOrEmpty(dataId) || !long.TryParse(dataId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var paymentId))
             {
                 await _logger.WarningAsync("MercadoPago webhook: missing or invalid payment id. Body:" + Truncate(body, 512));
@@ -144,8 +145,8 @@ namespace Nop.Plugin.Payments.MercadoPago.Controllers
                 if (_orderProcessingService.CanMarkOrderAsPaid(order))
                 {
                     // The transaction fields are saved before MarkOrderAsPaidAsync. If marking as
-                    // paid throws, the catch below still returns 200 and the stored fields stay in
-                    // place.
+                    // paid throws, the catch below returns 500 so MP retries, and the stored fields
+                    // stay in place.
                     order.AuthorizationTransactionId = paymentId.ToString(CultureInfo.InvariantCulture);
                     order.AuthorizationTransactionResult = payment.Status;
                     await _orderService.UpdateOrderAsync(order);
@@ -166,7 +167,7 @@ namespace Nop.Plugin.Payments.MercadoPago.Controllers
             catch (Exception ex)
             {
                 await _logger.ErrorAsync($"MercadoPago webhook: error processing payment {paymentId}: {ex.Message}", ex);
-                return Ok();
+                return StatusCode(StatusCodes.Status500InternalServerError);
             }
         }
 
