@@ -87,9 +87,8 @@ namespace Nop.Plugin.Payments.MercadoPago.Controllers
                 return Unauthorized();
             }
 
-            // HTTP status is only used to signal delivery to MP, and a 500 from the catch below asks for
-            // a retry; the actual outcome is reflected in the order notes and log entries below, since
-            // webhook consumers typically retry on non-2xx.
+            // HTTP status is only used to signal delivery to MP; the actual outcome is reflected in the
+            // order notes and log entries below, since webhook consumers typically retry on non-2xx.
             if (string.IsNullOrEmpty(dataId) || !long.TryParse(dataId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var paymentId))
             {
                 await _logger.WarningAsync("MercadoPago webhook: missing or invalid payment id. Body:" + Truncate(body, 512));
